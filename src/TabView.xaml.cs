@@ -54,6 +54,8 @@ public partial class TabView : System.Windows.Controls.UserControl
     private Window? _hostWindow;
     /// <summary>Shell palette at construction — used only for the first paint before the page's own theme is known.</summary>
     private readonly bool _initialDark;
+    /// <summary>The splash of a workspace surface: a skeleton of the workspace instead of the mark.</summary>
+    private readonly SkeletonView? _skeleton;
 
     /// <summary>The page's document title without the product suffix.</summary>
     public string Title { get; private set; } = "Draveria";
@@ -99,7 +101,9 @@ public partial class TabView : System.Windows.Controls.UserControl
         // window is known.
         Visibility = Visibility.Hidden;
         WebView.Visibility = Visibility.Hidden;
-        SplashMark.Visibility = Visibility.Visible;
+        _skeleton = IsWorkspaceSurface ? new SkeletonView(dark) : null;
+        if (_skeleton is not null) Splash.Children.Add(_skeleton);
+        SplashMark.Visibility = _skeleton is null ? Visibility.Visible : Visibility.Collapsed;
 
         // Loaded can fire again after the control is re-parented; WatchHostWindow and
         // EnsureInitializedAsync both ignore repeat calls.
@@ -367,9 +371,9 @@ public partial class TabView : System.Windows.Controls.UserControl
                 // of every future navigation instead of flashing the build-time shell.
                 WebView.DefaultBackgroundColor = CanvasColor(theme == "dark");
                 ThemeReported?.Invoke(this, theme);
-            }, onSignOutRequested: SignalWebSessionEnded,
-               onSessionCompletionRequested: SignalWebSessionEnded,
-               onWorkspaceSurfaceReady: RevealOnSurfaceReady);
+            }, onSessionExpired: SignalWebSessionEnded,
+               onSignedOut: SignalWebSessionEnded,
+               onSurfaceReady: RevealOnSurfaceReady);
 
             // WF-217: apply the saved zoom BEFORE the first navigation, so the new tab
             // loads already sized. ZoomFactor is per-CoreWebView2 and persisted via ZoomFactorChanged below.
@@ -1201,6 +1205,7 @@ public partial class TabView : System.Windows.Controls.UserControl
         // from the loading state.
         ErrorPanel.Visibility = Visibility.Collapsed;
         Splash.Visibility = Visibility.Visible;
+        _skeleton?.SetShimmerRunning(true);
         SyncWebViewVisibility();
 
         var core = WebView.CoreWebView2;
@@ -1263,6 +1268,7 @@ public partial class TabView : System.Windows.Controls.UserControl
     {
         CancelRevealFallback();
         Splash.Visibility = Visibility.Collapsed;
+        _skeleton?.SetShimmerRunning(false);
         ErrorPanel.Visibility = Visibility.Collapsed;
         // Once content is shown, a network-return signal must not reload the tab.
         _retryWhenOnline = false;
@@ -1284,6 +1290,7 @@ public partial class TabView : System.Windows.Controls.UserControl
         _retryWhenOnline = retryWhenOnline;
 
         Splash.Visibility = Visibility.Collapsed;
+        _skeleton?.SetShimmerRunning(false);
         ErrorPanel.Visibility = Visibility.Visible;
     }
 }
