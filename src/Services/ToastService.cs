@@ -58,6 +58,14 @@ internal sealed class ToastService
             Close();
             Open(href);
         };
+        // A toast also closes with its owner window; it is forgotten then, so it is never closed twice.
+        toast.Closed += (_, _) =>
+        {
+            if (_toast != toast) return;
+            _toast = null;
+            _timer?.Stop();
+            _timer = null;
+        };
         _toast = toast;
         toast.Show();
         _timer = new DispatcherTimer { Interval = Shown };
@@ -69,8 +77,9 @@ internal sealed class ToastService
     {
         _timer?.Stop();
         _timer = null;
-        _toast?.Close();
+        var toast = _toast;
         _toast = null;
+        toast?.Close();
     }
 
     private void Open(string? href)
