@@ -10,6 +10,8 @@ internal static class NavigationPolicy
 {
     private static readonly string ProductionHost = new Uri(DesktopEndpointPolicy.ProductionOrigin).Host;
 
+    private static readonly string? AppOrigin = OriginOf(AppConfig.BaseUrl);
+
     /// <summary>scheme://host[:port] of an absolute http(s) URL; null for anything else.</summary>
     public static string? OriginOf(string? url)
     {
@@ -19,7 +21,7 @@ internal static class NavigationPolicy
     }
 
     public static bool IsTrustedOrigin(string? origin)
-        => origin is not null && string.Equals(origin, OriginOf(AppConfig.BaseUrl), StringComparison.OrdinalIgnoreCase);
+        => origin is not null && string.Equals(origin, AppOrigin, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Same scheme, host and port as the base URL, with no user info. A javascript: or about: source
