@@ -65,7 +65,9 @@ public partial class AuthView : UserControl, IDisposable
             {
                 _host = host; // strong ref; cleared in Dispose
                 host.Activated += OnHostActivated;
-                Unloaded += (_, _) => { host.Activated -= OnHostActivated; _host = null; _hostHooked = false; };
+                // The handler removes itself, so each mount leaves no Unloaded handler behind.
+                void OnUnloaded(object? s, RoutedEventArgs e) { Unloaded -= OnUnloaded; host.Activated -= OnHostActivated; _host = null; _hostHooked = false; }
+                Unloaded += OnUnloaded;
             }
         };
     }

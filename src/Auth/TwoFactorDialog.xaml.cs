@@ -113,9 +113,14 @@ public partial class TwoFactorDialog : Window
         }
         await _store.CompleteTwoFactorAsync(code);
         // A still-pending token means the code was rejected, so the box is cleared for a fresh
-        // attempt; on success the store change has already closed the dialog.
+        // attempt and the rejection stays shown; on success the store change has already closed
+        // the dialog.
         if (_store.PendingTwoFactorToken is not null)
+        {
+            var shown = ErrorText.Visibility;
             CodeBox.Clear();
+            ErrorText.Visibility = shown;
+        }
     }
 
     private void OnKeyDown(object sender, KeyEventArgs e)
