@@ -52,6 +52,8 @@ internal sealed class DraveriaAuthClient
     /// <summary>Session cookie names, most preferred first.</summary>
     public static readonly string[] SessionCookieNames = ["__Secure-draveria-session", "draveria-session"];
 
+    /// <summary>What the user reads when a failure has no words of its own.</summary>
+    public const string Unexpected = "Something went wrong. Please try again.";
     private const string Unreachable = "Can't reach Draveria. Check your connection and try again.";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http;
@@ -177,7 +179,7 @@ internal sealed class DraveriaAuthClient
                 && error.GetString() is { Length: > 0 } text) return text;
         }
         catch (Exception ex) when (ex is JsonException or HttpRequestException or NotSupportedException) { }
-        return "Something went wrong. Please try again.";
+        return Unexpected;
     }
 
     private static string? EmailOf(JsonElement body)

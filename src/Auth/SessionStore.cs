@@ -14,7 +14,6 @@ namespace Draveria.Desktop.Auth;
 /// </summary>
 internal sealed class SessionStore : INotifyPropertyChanged
 {
-    private const string Unexpected = "Something went wrong. Please try again.";
     private static string SessionPath => Path.Combine(AppConfig.DataRoot, "session.dat");
     private readonly DraveriaAuthClient _client;
     private AuthState _state = AuthState.Loading;
@@ -97,7 +96,7 @@ internal sealed class SessionStore : INotifyPropertyChanged
             return;
         }
         PendingTwoFactorToken = answer.Outcome.PendingToken;
-        Raise(answer.Error ?? Unexpected);
+        Raise(answer.Error ?? DraveriaAuthClient.Unexpected);
     }
 
     public void CancelTwoFactorChallenge() => PendingTwoFactorToken = null;
@@ -188,7 +187,7 @@ internal sealed class SessionStore : INotifyPropertyChanged
         catch (Exception ex)
         {
             AppLog.Error("Sign-in request", ex);
-            error = Unexpected;
+            error = DraveriaAuthClient.Unexpected;
         }
         finally { if (busy) IsBusy = false; }
         if (error is not null) Raise(error);

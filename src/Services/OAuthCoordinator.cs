@@ -60,7 +60,7 @@ internal sealed class OAuthCoordinator
         catch (Exception ex)
         {
             AppLog.Error("Browser sign-in callback", ex);
-            var message = ex is DraveriaAuthException ? ex.Message : "Something went wrong. Please try again.";
+            var message = ex is DraveriaAuthException ? ex.Message : DraveriaAuthClient.Unexpected;
             await _dispatcher.InvokeAsync(() => _notifyExternalSignIn("Sign-in didn't finish", message));
         }
     }
