@@ -375,7 +375,7 @@ public partial class TabView : System.Windows.Controls.UserControl
                onSignedOut: SignalWebSessionEnded,
                onSurfaceReady: RevealOnSurfaceReady);
 
-            // WF-217: apply the saved zoom BEFORE the first navigation, so the new tab
+            // Apply the saved zoom BEFORE the first navigation, so the new tab
             // loads already sized. ZoomFactor is per-CoreWebView2 and persisted via ZoomFactorChanged below.
             try { WebView.ZoomFactor = Prefs.Load().Zoom; }
             catch (Exception ex) { AppLog.Error("apply zoom", ex); }
@@ -503,13 +503,13 @@ public partial class TabView : System.Windows.Controls.UserControl
         s.AreDevToolsEnabled = AppConfig.IsDebug;          // F12 in Debug only
         s.AreDefaultContextMenusEnabled = true;            // Copy / Paste / Inspect element still wanted
         s.IsStatusBarEnabled = false;                      // native chrome only — never a web link preview at the window's bottom edge
-        s.IsZoomControlEnabled = true;                     // ZoomFactor stays wired to WebView.ZoomFactor (WF-217)
+        s.IsZoomControlEnabled = true;                     // ZoomFactor stays wired to WebView.ZoomFactor
         // The page talks to the shell only through web messages; no native objects are exposed to
         // script.
         s.AreHostObjectsAllowed = false;
         s.IsWebMessageEnabled = true;
 
-        // WF-214: a collaborative workspace lives or dies on its keyboard shortcuts, and the page keeps the
+        // A collaborative workspace lives or dies on its keyboard shortcuts, and the page keeps the
         // best set. Let it own Ctrl+F / Ctrl+P / Ctrl+G / Alt+arrows / etc. on draveria.com...
         TrySet("AreBrowserAcceleratorKeysEnabled", () => s.AreBrowserAcceleratorKeysEnabled = true);
         // ...but DISABLE horizontal swipe navigation. With a two-finger trackpad swipe it became "navigate
@@ -518,14 +518,14 @@ public partial class TabView : System.Windows.Controls.UserControl
         TrySet("IsSwipeNavigationEnabled", () => s.IsSwipeNavigationEnabled = false);
         // WebView2's profile has compatibility defaults the desktop shell must not inherit. We explicitly turn off
         // all native autofill and password persistence so a credential can never be serialized into the shared
-        // workspace profile outside Windows Credential Manager, or before we can clear it on sign-out. (WF-215 fix)
+        // workspace profile outside Windows Credential Manager, or before we can clear it on sign-out.
         TrySet("IsGeneralAutofillEnabled", () => s.IsGeneralAutofillEnabled = false);
         TrySet("IsPasswordAutosaveEnabled", () => s.IsPasswordAutosaveEnabled = false);
         // This control shows its own error panel, so the browser's error page is switched off.
         TrySet("IsBuiltInErrorPageEnabled", () => s.IsBuiltInErrorPageEnabled = false);
         TrySet("IsPinchZoomEnabled", () => s.IsPinchZoomEnabled = true);
         TrySet("IsReputationCheckingRequired", () => s.IsReputationCheckingRequired = true);
-        // WF-215: append an app token to the canonical product identity. This is deliberately ADDITIVE, so the
+        // Append an app token to the canonical product identity. This is deliberately ADDITIVE, so the
         // page's UA sniffs (Mac vs Windows, WebView2-reports-Chrome) keep resolving correctly and existing
         // analytics/continuity are unchanged. It is only a compatibility/diagnostics marker — never authentication.
         TrySet("UserAgent", () => s.UserAgent = s.UserAgent + " DraveriaDesktop/" + AppConfig.Version);
@@ -571,7 +571,7 @@ public partial class TabView : System.Windows.Controls.UserControl
             // WebView2 follows a download by navigating to a data-control URL (e.g. about:blank).
             // Mark the moment so OnNavigationCompleted can tell a real connectivity failure from that expected transition.
             _lastDownloadStartedUtc = DateTime.UtcNow;
-            // NEVER the file name / path: documents and decks can encode private titles or project names. (WF-217 guard)
+            // NEVER the file name / path: documents and decks can encode private titles or project names.
             try { AppLog.Info("Download started."); } catch { /* logging must never block a download */ }
         };
         core.ServerCertificateErrorDetected += OnServerCertificateErrorDetected;
@@ -582,7 +582,7 @@ public partial class TabView : System.Windows.Controls.UserControl
         core.ContainsFullScreenElementChanged += (_, _) =>
             FullscreenChanged?.Invoke(this, core.ContainsFullScreenElement);
 
-        // WF-217: persist a user zoom change so it survives restarts.
+        // Persist a user zoom change so it survives restarts.
         WebView.ZoomFactorChanged += (_, _) =>
         {
             // Saved on every change, including the value applied at setup.
@@ -931,7 +931,7 @@ public partial class TabView : System.Windows.Controls.UserControl
         CoreWebView2WebErrorStatus.CannotConnect;
 
     /// <summary>
-    /// TLS/certificate outcomes with an explicit WebView2 status (NAS-155 scope).
+    /// TLS/certificate outcomes with an explicit WebView2 status.
     /// Unknown-issuer internal PKI usually comes back without one of these and lands on a generic
     /// INVALID_AUTHORITY / transport status — never here.
     /// </summary>
