@@ -24,12 +24,12 @@ public partial class TwoFactorDialog : Window
         _store = store;
 
         Background = HexBrush(dark ? "#111110" : "#FCFCFC");
-        Title1.Foreground = HexBrush(dark ? "#F3F3F3" : "#161616");
-        Sub1.Foreground = HexBrush(dark ? "#A5A5A5" : "#676767");
-        Label1.Foreground = HexBrush(dark ? "#A5A5A5" : "#676767");
+        TitleText.Foreground = HexBrush(dark ? "#F3F3F3" : "#161616");
+        SubtitleText.Foreground = HexBrush(dark ? "#A5A5A5" : "#676767");
+        CodeLabel.Foreground = HexBrush(dark ? "#A5A5A5" : "#676767");
         CodeBox.Foreground = HexBrush(dark ? "#F3F3F3" : "#161616");
         CodeBox.CaretBrush = HexBrush(dark ? "#FF8B45" : "#F47A34");
-        Line1.Background = HexBrush(dark ? "#2F2F2F" : "#D2D2D2");
+        CodeUnderline.Background = HexBrush(dark ? "#2F2F2F" : "#D2D2D2");
         VerifyBtn.Background = HexBrush(dark ? "#F3F3F3" : "#171717");
         VerifyBtn.Foreground = HexBrush(dark ? "#121212" : "#FFFFFF");
         CancelBtn.Foreground = HexBrush(dark ? "#A5A5A5" : "#676767");
