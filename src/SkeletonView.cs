@@ -58,11 +58,10 @@ internal sealed class SkeletonView : UserControl
         // the same.
         static void Sweep(GradientStop stop, double from, double to)
         {
-            var anim = new DoubleAnimation(from, to, new Duration(TimeSpan.FromSeconds(1.6)))
+            stop.BeginAnimation(GradientStop.OffsetProperty, new DoubleAnimation(from, to, new Duration(TimeSpan.FromSeconds(1.6)))
             {
                 RepeatBehavior = RepeatBehavior.Forever,
-            };
-            stop.BeginAnimation(GradientStop.OffsetProperty, anim);
+            });
         }
 
         // One brush instance backs every block, so a single set of animations drives them all.
@@ -90,11 +89,10 @@ internal sealed class SkeletonView : UserControl
     {
         static void Sweep(GradientStop stop, double from, double to)
         {
-            var anim = new DoubleAnimation(from, to, new Duration(TimeSpan.FromSeconds(1.6)))
+            stop.BeginAnimation(GradientStop.OffsetProperty, new DoubleAnimation(from, to, new Duration(TimeSpan.FromSeconds(1.6)))
             {
                 RepeatBehavior = RepeatBehavior.Forever,
-            };
-            stop.BeginAnimation(GradientStop.OffsetProperty, anim);
+            });
         }
 
         // Skips restarting when fewer than the three stops built in BuildShimmer are present,
@@ -294,7 +292,7 @@ internal sealed class SkeletonView : UserControl
     /// </summary>
     private Border Blk(double w, double h, double r, Thickness? margin = null)
     {
-        var b = new Border
+        return new Border
         {
             Width = w,
             Height = h,
@@ -305,13 +303,12 @@ internal sealed class SkeletonView : UserControl
             Margin = margin ?? new Thickness(),
             SnapsToDevicePixels = true,
         };
-        return b;
     }
 
     /// <summary>A fill-width block.</summary>
     private Border Stretch(double h, double r, Thickness? margin = null)
     {
-        var b = new Border
+        return new Border
         {
             Height = h,
             CornerRadius = new CornerRadius(r),
@@ -321,7 +318,6 @@ internal sealed class SkeletonView : UserControl
             Margin = margin ?? new Thickness(),
             SnapsToDevicePixels = true,
         };
-        return b;
     }
 
     /// <summary>

@@ -68,8 +68,7 @@ public partial class UpdateFlyout : UserControl
     {
         // Focus goes to "Not now" when shown (Ready) and otherwise to Close, never to the primary
         // action that restarts or downloads.
-        var target = DismissAction.Visibility == Visibility.Visible ? (UIElement)DismissAction : CloseAction;
-        target.Focus();
+        (DismissAction.Visibility == Visibility.Visible ? DismissAction : CloseAction).Focus();
     }
 
     private void OnPrimaryClick(object sender, RoutedEventArgs e)
